@@ -17,7 +17,6 @@ using SqlAssistant.Core.Models;
 using SqlAssistant.Core.Parsing;
 using SqlAssistant.Core.Refactoring;
 using SqlAssistant.Core.Settings;
-using SqlAssistant.SSMS.Options;
 
 namespace SqlAssistant.SSMS.Editor
 {
@@ -802,9 +801,9 @@ namespace SqlAssistant.SSMS.Editor
 
             var settings = SettingsStore.Current;
             IReadOnlyList<ServerColorRule> rules = settings.ParseServerColorRules();
-            // ServerColorRule.MatchFirst is only called when there is at least one parsed rule.
-            // With no match the label shows the server in neutral colours.
-            var matched = rules.Count > 0 ? ServerColorRule.MatchFirst(serverName, rules) : null;
+            // With no parsed rule the server is matched against DefaultRules. With no match the
+            // label shows the server in neutral colours.
+            var matched = ServerColorRule.MatchFirst(serverName, rules.Count > 0 ? rules : DefaultRules);
 
             if (matched == null) {
                 Background = BarBackgroundBrush;

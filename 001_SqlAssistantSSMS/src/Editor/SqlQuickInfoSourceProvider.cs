@@ -3,7 +3,6 @@ using Microsoft.VisualStudio.Language.Intellisense;
 using Microsoft.VisualStudio.Text;
 using Microsoft.VisualStudio.Utilities;
 using SqlAssistant.Core.Models;
-using SqlAssistant.Core.QuickInfo;
 
 namespace SqlAssistant.SSMS.Editor
 {

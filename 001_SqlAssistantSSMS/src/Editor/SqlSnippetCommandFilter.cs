@@ -659,9 +659,9 @@ namespace SqlAssistant.SSMS.Editor
             }
 
             int caretOffset = _textView.Caret.Position.BufferPosition.Position;
-            // A terminator is not required when there are several statements, so the statement
-            // around the caret is found even if it lacks a trailing semicolon.
-            StatementSpan? span = SqlStatementLocator.GetStatementAtOffset(sql, caretOffset, requireTerminatorWhenMany: false);
+            // The statement around the caret is found by parsing, even if it lacks a trailing
+            // semicolon; the caret's line is only the fallback.
+            StatementSpan? span = SqlStatementLocator.GetStatementAtOffset(sql, caretOffset, currentLineOnly: false);
             if (span is null || string.IsNullOrWhiteSpace(span.Text))
             {
                 return;

@@ -717,7 +717,7 @@ namespace SqlAssistant.Core.Completion
 
             int caretClamped = Math.Max(0, Math.Min(caretOffset, fullSql.Length));
             var span = SqlAssistant.Core.Parsing.SqlStatementLocator.GetStatementAtOffset(
-                fullSql, caretClamped, includeBatchSeparators: false);
+                fullSql, caretClamped, currentLineOnly: false);
             if (span != null && !string.IsNullOrWhiteSpace(span.Text))
                 return (span.StartOffset, span.Text);
 
