@@ -444,6 +444,19 @@ namespace SqlAssistant.SSMS
         private static readonly List<CommandBarButton> CommandBarButtons = new List<CommandBarButton>();
 
         /// <summary>
+        /// 커맨드바에 임시 버튼 추가 — Click은 버튼 참조가 살아 있는 동안만 발생하므로 목록에 보관
+        /// </summary>
+        private static void AddCommandBarButton(CommandBar bar, string caption, string tag, bool beginGroup, Action onClick)
+        {
+            var button = (CommandBarButton)bar.Controls.Add(MsoControlType.msoControlButton, Type.Missing, Type.Missing, Type.Missing, true);
+            button.Caption = caption;
+            button.Tag = tag;
+            button.BeginGroup = beginGroup;
+            button.Click += (CommandBarButton _, ref bool _) => onClick();
+            CommandBarButtons.Add(button);
+        }
+
+        /// <summary>
         /// 도구(Tools) 메뉴에 SQL Assistant Settings 진입점 추가.
         /// </summary>
         private static bool _toolsMenuHooked;
@@ -491,6 +504,7 @@ namespace SqlAssistant.SSMS
             try
             {
                 AttachToolsSettingsMenu();
+                AttachResultsGridCommandBar();
 
                 if (System.Windows.Application.Current != null)
                 {

@@ -694,6 +694,7 @@ namespace SqlAssistant.SSMS.Editor
                 ServerColorRulesText = rulesText
             };
             SettingsStore.Save(updated);
+            SsmsHostAdapter.SetSsmsDefaultIntelliSenseEnabled(!updated.PrioritizeToolIntelliSense);
 
             // Save custom snippets
             var snippetDict = _customSnippets.Select(c => new System.Collections.Generic.KeyValuePair<string, string>(c.Key, c.Expansion));

@@ -76,7 +76,7 @@ namespace SqlAssistant.SSMS.Editor
             }
 
             var applicableTo = FindTokenSpanAtPosition(point.Value);
-            completionSets.Insert(0, new CompletionSet(
+            completionSets.Insert(0, new SqlAssistantCompletionSet(
                 "SqlAssistant",
                 "SQL Assistant",
                 applicableTo,
