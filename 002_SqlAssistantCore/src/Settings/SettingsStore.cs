@@ -88,6 +88,18 @@ namespace SqlAssistant.Core.Settings
                         // failing the load.
                         if (bool.TryParse(val, out bool eis)) cfg.EnableIntelliSense = eis;
                         break;
+                    case "PrioritizeToolIntelliSense":
+                        if (bool.TryParse(val, out bool pti)) cfg.PrioritizeToolIntelliSense = pti;
+                        break;
+                    case "IntelliSenseTheme":
+                        cfg.IntelliSenseTheme = val;
+                        break;
+                    case "IntelliSenseBackgroundHex":
+                        cfg.IntelliSenseBackgroundHex = val;
+                        break;
+                    case "IntelliSenseFontSize":
+                        if (int.TryParse(val, out int ifs)) cfg.IntelliSenseFontSize = ifs;
+                        break;
                     case "EnableSnippets":
                         if (bool.TryParse(val, out bool es)) cfg.EnableSnippets = es;
                         break;
@@ -99,6 +111,12 @@ namespace SqlAssistant.Core.Settings
                         break;
                     case "EnableSafeUpdatesPrompt":
                         if (bool.TryParse(val, out bool esu)) cfg.EnableSafeUpdatesPrompt = esu;
+                        break;
+                    case "RestoreLastTabsOnStartup":
+                        if (bool.TryParse(val, out bool rlt)) cfg.RestoreLastTabsOnStartup = rlt;
+                        break;
+                    case "ShowTabSaveIndicator":
+                        if (bool.TryParse(val, out bool stsi)) cfg.ShowTabSaveIndicator = stsi;
                         break;
                     case "UppercaseKeywords":
                         if (bool.TryParse(val, out bool up)) cfg.UppercaseKeywords = up;
@@ -141,14 +159,17 @@ namespace SqlAssistant.Core.Settings
             }
 
             var sb = new StringBuilder();
-            // Properties with no line here, such as PrioritizeToolIntelliSense, IntelliSenseTheme,
-            // IntelliSenseFontSize and ShowTabSaveIndicator, are not persisted and come back at
-            // their defaults.
             sb.AppendLine($"{"EnableIntelliSense"}={settings.EnableIntelliSense}");
+            sb.AppendLine($"{"PrioritizeToolIntelliSense"}={settings.PrioritizeToolIntelliSense}");
+            sb.AppendLine($"{"IntelliSenseTheme"}={settings.IntelliSenseTheme}");
+            sb.AppendLine($"{"IntelliSenseBackgroundHex"}={settings.IntelliSenseBackgroundHex}");
+            sb.AppendLine($"{"IntelliSenseFontSize"}={settings.IntelliSenseFontSize}");
             sb.AppendLine($"{"EnableSnippets"}={settings.EnableSnippets}");
             sb.AppendLine($"{"EnableQuickInfoTooltip"}={settings.EnableQuickInfoTooltip}");
             sb.AppendLine($"{"EnableCodeAnalysis"}={settings.EnableCodeAnalysis}");
             sb.AppendLine($"{"EnableSafeUpdatesPrompt"}={settings.EnableSafeUpdatesPrompt}");
+            sb.AppendLine($"{"RestoreLastTabsOnStartup"}={settings.RestoreLastTabsOnStartup}");
+            sb.AppendLine($"{"ShowTabSaveIndicator"}={settings.ShowTabSaveIndicator}");
             sb.AppendLine($"{"UppercaseKeywords"}={settings.UppercaseKeywords}");
             sb.AppendLine($"{"IncludeSemicolons"}={settings.IncludeSemicolons}");
             sb.AppendLine($"{"IndentationSize"}={settings.IndentationSize}");
