@@ -3,8 +3,9 @@ using System.IO;
 using System.Runtime.CompilerServices;
 using Xunit;
 
-// Snippets, history and licence files default to the user's LocalAppData; the tests point that
-// folder at a fresh temporary one and run one at a time, since those stores keep static caches.
+// Snippets default to the user's LocalAppData; on Linux and macOS the tests point that folder
+// (XDG_DATA_HOME) at a fresh temporary one, and they run one at a time since the snippet store
+// keeps a static cache.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace SqlAssistant.Core.Tests

@@ -87,6 +87,7 @@ namespace SqlAssistant.Core.Tests
         public void Custom_snippets_are_saved_read_back_and_override_built_ins()
         {
             var custom = new Dictionary<string, string> { ["ssf"] = "SELECT TOP (5) *\tFROM ", ["hdr"] = "-- header\r\n" };
+            var before = SqlSnippetProvider.GetCustomSnippets(SqlSnippetProvider.DefaultCustomFilePath);
             try
             {
                 SqlSnippetProvider.SaveCustomSnippets(custom);
@@ -97,7 +98,7 @@ namespace SqlAssistant.Core.Tests
             }
             finally
             {
-                SqlSnippetProvider.SaveCustomSnippets(new Dictionary<string, string>());
+                SqlSnippetProvider.SaveCustomSnippets(before);
             }
         }
     }
