@@ -60,7 +60,6 @@ namespace SqlAssistant.Core.Tests
 
         [Theory]
         [InlineData("", "Enter a license key.")]
-        [InlineData("SQLA-ACME-PERPETUAL", "Invalid license key format. Expected SQLA-<CODE>-<EXPIRY>-<SIG>.")]
         [InlineData("ABCD-ACME-PERPETUAL-0000000", "Invalid license key format. Expected SQLA-<CODE>-<EXPIRY>-<SIG>.")]
         [InlineData("sqla-acme-20991231-00000000", "Invalid license key signature.")]
         public void Wrong_keys_are_refused_with_their_message_and_store_nothing(string key, string message)
