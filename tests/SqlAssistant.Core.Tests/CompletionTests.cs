@@ -1,7 +1,10 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using SqlAssistant.Core.Completion;
+using SqlAssistant.Core.Metadata;
 using SqlAssistant.Core.Models;
+using SqlAssistant.Stubs;
 using Xunit;
 
 namespace SqlAssistant.Core.Tests
@@ -50,6 +53,21 @@ namespace SqlAssistant.Core.Tests
         }
 
         [Fact]
+        public async Task An_alias_dot_gets_the_columns_of_a_table_named_on_the_next_line()
+        {
+            using var server = new SqlServerCatalog();
+            server.Insert("schemas", 1, "sales");
+            server.Insert("types", 56, "int");
+            server.Insert("objects", 1, 1, "Products", "U", "2026-01-01 00:00:00", 0);
+            server.Insert("columns", 1, 1, "ProductId", 56, 4, 10, 0, 0, 1);
+            server.Insert("columns", 1, 2, "Price", 56, 4, 10, 0, 0, 0);
+            var catalog = await new SchemaRepository().LoadTier1CatalogAsync(server.Connection);
+
+            var items = SqlCompletionEngine.GetCompletions("SELECT 1;\nSELECT pr.\nFROM sales.Products pr", 20, catalog);
+            Assert.Equal(new[] { "[ProductId]", "[Price]" }, items.Select(i => i.InsertText));
+        }
+
+        [Fact]
         public void After_on_join_conditions_come_from_keys_and_matching_names()
         {
             var items = SqlCompletionEngine.GetCompletions("SELECT * FROM Orders o JOIN Customers c ON ", 43, Catalog)
@@ -73,6 +91,7 @@ namespace SqlAssistant.Core.Tests
             const string sql = "SELECT 1; SELECT * FROM Orders o JOIN Customers c ON c.Id = o.CustomerId; SELECT * FROM Payments";
             Assert.Equal("SELECT 1; SELECT o.[Id], o.[CustomerId], o.[Total], c.[Id], c.[Name] FROM Orders o JOIN Customers c ON c.Id = o.CustomerId; SELECT * FROM Payments",
                 SqlCompletionEngine.ExpandWildcard(sql, 17, Catalog));
+            Assert.Equal("SELECT * FROM Orders\nSELECT [PaymentId], [CustomerId] FROM Payments", SqlCompletionEngine.ExpandWildcard("SELECT * FROM Orders\nSELECT * FROM Payments", 28, Catalog));
             Assert.Equal("SELECT TOP (5) [PaymentId], [CustomerId] FROM Payments", SqlCompletionEngine.ExpandWildcard("SELECT TOP (5) * FROM Payments", 15, Catalog));
             Assert.Null(SqlCompletionEngine.ExpandWildcard("SELECT * FROM Unknown", 8, Catalog));
         }

@@ -718,10 +718,16 @@ namespace SqlAssistant.Core.Completion
             int caretClamped = Math.Max(0, Math.Min(caretOffset, fullSql.Length));
             var span = SqlAssistant.Core.Parsing.SqlStatementLocator.GetStatementAtOffset(
                 fullSql, caretClamped, currentLineOnly: false);
-            if (span != null && !string.IsNullOrWhiteSpace(span.Text))
+            // A statement still being typed does not parse, and the locator then gives only the
+            // caret's line; a line that parses on its own is a statement and stays as given.
+            var line = SqlAssistant.Core.Parsing.SqlStatementLocator.GetLineAtOffset(fullSql, caretClamped);
+            bool lineOnly = span != null && span.StartOffset == line.StartOffset && span.Length == line.Length
+                && !SqlAssistant.Core.Formatting.SqlFormatter.Format(line.Text).Success;
+            if (span != null && !string.IsNullOrWhiteSpace(span.Text) && !lineOnly)
                 return (span.StartOffset, span.Text);
 
-            // Fallback: ; heuristic (used when locator can't find span, e.g. empty doc).
+            // Fallback: ; heuristic (used when the locator finds no parsed statement at the
+            // caret, or only a blank line), so the other lines of the statement count too.
             int start = fullSql.LastIndexOf(';', Math.Max(0, caretClamped - 1));
             start = start < 0 ? 0 : start + 1;
             int end = fullSql.IndexOf(';', caretClamped);
