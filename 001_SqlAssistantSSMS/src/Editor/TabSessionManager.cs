@@ -221,9 +221,9 @@ namespace SqlAssistant.SSMS.Editor
         /// </summary>
         public static bool HasPendingRestore()
         {
-            // A missing file marks the restore as done, so RestoreLastSession and this check stop
-            // looking. A read error returns false without setting the flag, so a later call can
-            // try again.
+            // A missing file, or one with no saved tab, marks the restore as done, as
+            // RestoreLastSession does, so it and this check stop looking and saving resumes. A
+            // read error returns false without setting the flag, so a later call can try again.
             if (_restoredOnce) return false;
 
             try
@@ -237,7 +237,8 @@ namespace SqlAssistant.SSMS.Editor
                 var json = File.ReadAllText(SessionFilePath, Encoding.UTF8);
                 // This is a plain text match on the serializer's compact output, "Tabs":[{, which
                 // appears only when at least one tab was saved. It avoids a full deserialize.
-                return !string.IsNullOrWhiteSpace(json) && json.Contains("\"Tabs\":[{");
+                _restoredOnce = string.IsNullOrWhiteSpace(json) || !json.Contains("\"Tabs\":[{");
+                return !_restoredOnce;
             }
             catch
             {
