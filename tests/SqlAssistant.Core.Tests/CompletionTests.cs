@@ -93,6 +93,8 @@ namespace SqlAssistant.Core.Tests
                 SqlCompletionEngine.ExpandWildcard(sql, 17, Catalog));
             Assert.Equal("SELECT * FROM Orders\nSELECT [PaymentId], [CustomerId] FROM Payments", SqlCompletionEngine.ExpandWildcard("SELECT * FROM Orders\nSELECT * FROM Payments", 28, Catalog));
             Assert.Equal("SELECT TOP (5) [PaymentId], [CustomerId] FROM Payments", SqlCompletionEngine.ExpandWildcard("SELECT TOP (5) * FROM Payments", 15, Catalog));
+            Assert.Equal("SELECT Payments.[PaymentId], Payments.[CustomerId], c.[Id], c.[Name] FROM Payments WITH (NOLOCK) JOIN Customers c ON 1 = 1",
+                SqlCompletionEngine.ExpandWildcard("SELECT * FROM Payments WITH (NOLOCK) JOIN Customers c ON 1 = 1", 7, Catalog));
             Assert.Null(SqlCompletionEngine.ExpandWildcard("SELECT * FROM Unknown", 8, Catalog));
         }
 

@@ -64,13 +64,14 @@ namespace SqlAssistant.Core.Tests
         }
 
         [Fact]
-        public void Rename_changes_every_use_of_a_variable_or_name_but_not_names_after_a_dot()
+        public void Rename_changes_every_use_of_a_variable_or_name_but_not_names_after_a_dot_unless_the_caret_is_on_one()
         {
             Assert.Equal("DECLARE @Sum int; SET @Sum = @Sum + 1;",
                 SqlRefactorings.RenameSymbolAtOffset("DECLARE @Total int; SET @Total = @total + 1;", 10, "Sum"));
             const string sql = "SELECT o.Id FROM Orders o JOIN Other x ON x.o = o.Id";
             Assert.Equal("o", SqlRefactorings.GetSymbolAtOffset(sql, 7));
             Assert.Equal("SELECT ord.Id FROM Orders ord JOIN Other x ON x.o = ord.Id", SqlRefactorings.RenameSymbolAtOffset(sql, 7, "ord"));
+            Assert.Equal("SELECT o.Amount FROM Orders o WHERE o.Amount > 0", SqlRefactorings.RenameSymbolAtOffset("SELECT o.Total FROM Orders o WHERE o.Total > 0", 10, "Amount"));
         }
 
         [Fact]

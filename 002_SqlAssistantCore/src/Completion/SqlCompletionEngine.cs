@@ -40,12 +40,12 @@ namespace SqlAssistant.Core.Completion
         /// alias with optional AS. Bracketed and plain forms share group names, so callers read
         /// "schema" and "table" either way. The negative lookahead stops clause words from becoming
         /// aliases. For example, "FROM dbo.Orders o WHERE" gives schema dbo, table Orders and alias
-        /// o, while "FROM Orders WHERE" gives no alias.
+        /// o, while "FROM Orders WHERE" and "FROM Orders WITH (NOLOCK)" give no alias.
         /// </summary>
         private static readonly Regex TableRefRegex = new Regex(
             @"\b(?:FROM|JOIN|UPDATE|INTO)\s+(?:(?:\[(?<schema>[^\]]+)\]|(?<schema>[A-Za-z_][\w]*))\s*\.\s*)?" +
             @"(?:\[(?<table>[^\]]+)\]|(?<table>[A-Za-z_][\w]*))" +
-            @"(?:\s+(?:AS\s+)?(?!(?:ON|WHERE|INNER|LEFT|RIGHT|FULL|CROSS|JOIN|GROUP|ORDER|HAVING|SET|VALUES|UNION|EXCEPT|INTERSECT|SELECT)\b)(?<alias>[A-Za-z_][\w]*))?",
+            @"(?:\s+(?:AS\s+)?(?!(?:ON|WHERE|WITH|INNER|LEFT|RIGHT|FULL|CROSS|OUTER|JOIN|GROUP|ORDER|HAVING|SET|VALUES|UNION|EXCEPT|INTERSECT|SELECT)\b)(?<alias>[A-Za-z_][\w]*))?",
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
         /// <summary>

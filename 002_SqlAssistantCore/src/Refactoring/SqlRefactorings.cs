@@ -84,6 +84,8 @@ namespace SqlAssistant.Core.Refactoring
 
             // Check if target is a variable (prefix with @)
             bool isVariable = targetToken.TokenType == TSqlTokenType.Variable;
+            int targetIndex = tokens.IndexOf(targetToken);
+            bool targetAfterDot = targetIndex > 0 && tokens[targetIndex - 1].TokenType == TSqlTokenType.Dot;
             string originalSymbol = targetToken.Text;
             // For a variable, "Total" becomes "@Total" so the replacement stays a variable.
             string replacementText = isVariable && !newName.StartsWith("@", StringComparison.Ordinal)
@@ -98,13 +100,14 @@ namespace SqlAssistant.Core.Refactoring
                 // rename, but a quoted "[Id]" does not match a plain Id.
                 if (t.TokenType == targetToken.TokenType && string.Equals(t.Text, originalSymbol, StringComparison.OrdinalIgnoreCase))
                 {
-                    if (!isVariable)
+                    if (!isVariable && !targetAfterDot)
                     {
                         // Skip preceding dots to preserve aliases
                         if (i > 0 && tokens[i - 1].TokenType == TSqlTokenType.Dot)
                         {
                             // Leaves names after a dot as they are, such as the column in "t.Name"
-                            // when renaming a table "Name".
+                            // when renaming a table "Name". With the caret on a name after a dot,
+                            // such as that column, every occurrence is renamed.
                             continue;
                         }
                     }
