@@ -27,8 +27,12 @@ namespace SqlAssistant.SSMS.Editor
 
             var fk = selected.Fk;
             // The ON clause names the bare tables without schema, so it only resolves when those
-            // names are usable as aliases in the query.
-            var joinClause = $"INNER JOIN [{fk.ReferencedSchema}].[{fk.ReferencedTable}] ON [{fk.ReferencedTable}].[{fk.ReferencedColumn}] = [{fk.ParentTable}].[{fk.ParentColumn}]";
+            // names are usable as aliases in the query. An outgoing key joins the referenced
+            // table; an incoming one joins the referencing table, since this table is the
+            // referenced one.
+            var joinClause = OutgoingListView.SelectedItem != null
+                ? $"INNER JOIN [{fk.ReferencedSchema}].[{fk.ReferencedTable}] ON [{fk.ReferencedTable}].[{fk.ReferencedColumn}] = [{fk.ParentTable}].[{fk.ParentColumn}]"
+                : $"INNER JOIN [{fk.ParentSchema}].[{fk.ParentTable}] ON [{fk.ParentTable}].[{fk.ParentColumn}] = [{fk.ReferencedTable}].[{fk.ReferencedColumn}]";
             Clipboard.SetText(joinClause);
         }
 
