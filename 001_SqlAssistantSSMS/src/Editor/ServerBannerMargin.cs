@@ -148,11 +148,14 @@ namespace SqlAssistant.SSMS.Editor
             // Hosting can only be checked once the element has a PresentationSource, which is why
             // this waits for Loaded. In a results or messages pane the banner collapses and the
             // view is unregistered again, undoing the registration made at the end of the
-            // constructor.
+            // constructor. The poll and the focus refresh stop there too, since UpdateServerContext
+            // would make the banner visible again.
             Loaded += (_, _) => {
                 if (IsHostedInResultsOrMessagesPane()) {
                     Visibility = Visibility.Collapsed;
                     TabSessionManager.UnregisterView(_textView);
+                    _refreshTimer.Stop();
+                    _textView.GotAggregateFocus -= OnGotAggregateFocus;
                 }
             };
 
@@ -488,27 +491,27 @@ namespace SqlAssistant.SSMS.Editor
         }
 
         /// <summary>
-        /// The fixes work on the issues from the last analysis, not a fresh run. NOLOCK hints are
-        /// removed before the wildcard is expanded, and the expansion uses the caret offset against
-        /// the already-modified text, so that removal can change what lies under the caret.
+        /// The fixes work on the issues from the last analysis, not a fresh run. The wildcard is
+        /// expanded before NOLOCK hints are removed, so the caret offset is used against the text
+        /// it was taken from.
         /// </summary>
         private void ApplyQuickFixes()
         {
             var snapshot = _textView.TextSnapshot;
             string sql = snapshot.GetText();
 
-            if (_currentIssues.Any(i => i.RuleId == "SA003")) {
-                sql = SqlCodeAnalyzer.RemoveNoLockHints(sql);
-            }
-
             if (_currentIssues.Any(i => i.RuleId == "SA002")) {
                 var catalog = SsmsHostAdapter.GetCachedCatalogOrTriggerLoad();
                 string expanded = SqlCompletionEngine.ExpandWildcard(sql, _textView.Caret.Position.BufferPosition.Position, catalog);
-                // A null or empty expansion keeps the NOLOCK-stripped text instead of discarding
-                // it.
+                // A null or empty expansion keeps the text as it was, so the NOLOCK fix below
+                // still applies.
                 if (!string.IsNullOrEmpty(expanded)) {
                     sql = expanded;
                 }
+            }
+
+            if (_currentIssues.Any(i => i.RuleId == "SA003")) {
+                sql = SqlCodeAnalyzer.RemoveNoLockHints(sql);
             }
 
             // The buffer is replaced only when the text actually differs, so a no-op fix adds no
