@@ -48,16 +48,14 @@ namespace SqlAssistant.SSMS.Editor
 
             var snapshot = triggerPoint.Value.Snapshot;
             var text = snapshot.GetText();
-            // Only the object and its token length are used; a zero or negative length means no
-            // usable token was found under the cursor.
-            var (obj, _, tokenLength) = SqlCompletionEngine.FindObjectAtOffset(text, triggerPoint.Value.Position, catalog);
+            // A zero or negative length means no usable token was found under the cursor.
+            var (obj, tokenStart, tokenLength) = SqlCompletionEngine.FindObjectAtOffset(text, triggerPoint.Value.Position, catalog);
             if (obj == null || tokenLength <= 0)
                 return null;
 
-            var line = triggerPoint.Value.GetContainingLine();
             var applicableToSpan = snapshot.CreateTrackingSpan(
-                line.Start.Position,
-                line.Length,
+                tokenStart,
+                tokenLength,
                 SpanTrackingMode.EdgeInclusive);
 
             // The shell is built on the UI thread and returned right away with a loading message;
@@ -155,8 +153,8 @@ namespace SqlAssistant.SSMS.Editor
                 }
             }, cancellationToken);
 
-            // The tooltip applies to the whole line containing the trigger point, not only to the
-            // object token.
+            // The tooltip applies to the object token only, so moving to another object on the
+            // same line starts a new query.
             return new QuickInfoItem(applicableToSpan, border);
         }
 
