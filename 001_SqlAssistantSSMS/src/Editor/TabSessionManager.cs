@@ -333,6 +333,12 @@ namespace SqlAssistant.SSMS.Editor
                     }
                 }
             }
+            catch (SerializationException)
+            {
+                // A corrupt or partly written session file never becomes readable, so the restore
+                // is marked done like an empty one, and saving resumes and replaces the file.
+                _restoredOnce = true;
+            }
             catch
             {
                 // Brak restore nie jest krytyczny dla startu SSMS.
