@@ -1211,7 +1211,13 @@ namespace SqlAssistant.SSMS
                 {
                     var rec = new Dictionary<string, object?>(columns.Count);
                     for (int i = 0; i < columns.Count && i < row.Count; i++)
-                        rec[columns[i]] = row[i] == DBNull.Value ? null : row[i];
+                    {
+                        // A repeated column name gets a numeric suffix (Id, Id_2), so no column
+                        // overwrites another.
+                        var key = columns[i];
+                        for (var n = 2; rec.ContainsKey(key); n++) key = columns[i] + "_" + n;
+                        rec[key] = row[i] == DBNull.Value ? null : row[i];
+                    }
                     records.Add(rec);
                 }
                 // overwriteFile is true because the save dialog has already let the user confirm

@@ -88,9 +88,13 @@ namespace SqlAssistant.SSMS.ResultsGrid
                             // cells and leaves missing ones out of the dictionary.
                             for (var i = 0; i < columns.Count && i < row.Count; i++)
                             {
+                                // A repeated column name gets a numeric suffix (Id, Id_2), so no
+                                // column overwrites another.
+                                var key = columns[i];
+                                for (var n = 2; dict.ContainsKey(key); n++) key = columns[i] + "_" + n;
                                 // DBNull is mapped to null so database nulls are written as empty
                                 // cells rather than as the DBNull object.
-                                dict[columns[i]] = row[i] is DBNull ? null : row[i];
+                                dict[key] = row[i] is DBNull ? null : row[i];
                             }
                             rowsDict.Add(dict);
                         }
@@ -171,7 +175,9 @@ namespace SqlAssistant.SSMS.ResultsGrid
                             var dict = new Dictionary<string, object?>(columns.Count);
                             for (var i = 0; i < columns.Count && i < row.Count; i++)
                             {
-                                dict[columns[i]] = row[i] is DBNull ? null : row[i];
+                                var key = columns[i];
+                                for (var n = 2; dict.ContainsKey(key); n++) key = columns[i] + "_" + n;
+                                dict[key] = row[i] is DBNull ? null : row[i];
                             }
                             rowsDict.Add(dict);
                         }
