@@ -106,7 +106,7 @@ namespace SqlAssistant.SSMS
 
             // GetOrAdd makes only one load per key run at a time; a caller arriving while it runs
             // gets the same task and starts nothing new.
-            InFlightLoads.GetOrAdd(key, _k => Task.Run(async () =>
+            var load = InFlightLoads.GetOrAdd(key, _k => Task.Run(async () =>
             {
                 try
                 {
@@ -135,6 +135,8 @@ namespace SqlAssistant.SSMS
                     InFlightLoads.TryRemove(key, out _);
                 }
             }));
+            // A load that ended before GetOrAdd stored it was not removed by its finally.
+            if (load.IsCompleted) InFlightLoads.TryRemove(key, out _);
 
             // The first call for a key always returns an empty list, even when a load has just
             // started; callers must call again later to see the cached result.
@@ -789,6 +791,9 @@ namespace SqlAssistant.SSMS
                     { "SQL Assistant Settings...", null, (_, _) => new SettingsWindow().ShowDialog() }
                 }
             };
+            // Each right-click builds a new menu, so it is disposed once closed; the call is queued
+            // so that an item's click finishes first.
+            menu.Closed += (_, _) => menu.BeginInvoke(new Action(menu.Dispose));
 
             menu.Show(Cursor.Position);
         }
