@@ -69,14 +69,14 @@ namespace SqlAssistant.SSMS.Editor
             var panel = new DockPanel { LastChildFill = true };
 
             // Right side: Toolbar buttons
-            var leftPanel = new StackPanel
+            var toolbarPanel = new StackPanel
             {
                 Orientation = Orientation.Horizontal,
                 VerticalAlignment = VerticalAlignment.Center
             };
             // Docking this panel to the right before adding the label lets the label, as the last
             // child, fill the remaining left space.
-            DockPanel.SetDock(leftPanel, Dock.Right);
+            DockPanel.SetDock(toolbarPanel, Dock.Right);
 
             _issuesButton = CreateToolbarButton("✓ 0 issues", (_, _) => ShowIssuesPopup());
             var definitionButton = CreateToolbarButton("Def (F12)", (_, _) => ShowDefinitionAtCaret());
@@ -98,19 +98,19 @@ namespace SqlAssistant.SSMS.Editor
                 Margin = new Thickness(8, 0, 0, 0)
             };
 
-            leftPanel.Children.Add(_issuesButton);
-            leftPanel.Children.Add(definitionButton);
-            leftPanel.Children.Add(foreignKeysButton);
-            leftPanel.Children.Add(diagramButton);
-            leftPanel.Children.Add(renameButton);
-            leftPanel.Children.Add(expandButton);
-            leftPanel.Children.Add(encapsulateButton);
-            leftPanel.Children.Add(historyButton);
-            leftPanel.Children.Add(formatButton);
-            leftPanel.Children.Add(settingsButton);
-            leftPanel.Children.Add(_sessionBadge);
+            toolbarPanel.Children.Add(_issuesButton);
+            toolbarPanel.Children.Add(definitionButton);
+            toolbarPanel.Children.Add(foreignKeysButton);
+            toolbarPanel.Children.Add(diagramButton);
+            toolbarPanel.Children.Add(renameButton);
+            toolbarPanel.Children.Add(expandButton);
+            toolbarPanel.Children.Add(encapsulateButton);
+            toolbarPanel.Children.Add(historyButton);
+            toolbarPanel.Children.Add(formatButton);
+            toolbarPanel.Children.Add(settingsButton);
+            toolbarPanel.Children.Add(_sessionBadge);
 
-            panel.Children.Add(leftPanel);
+            panel.Children.Add(toolbarPanel);
 
             // Left side: Server / Database label
             _label = new TextBlock
@@ -538,7 +538,7 @@ namespace SqlAssistant.SSMS.Editor
             }
 
             int caretBufferPosition = _textView.Caret.Position.BufferPosition.Position;
-            DatabaseObjectInfo dbObject = SqlCompletionEngine.FindObjectAtOffset(_textView.TextSnapshot.GetText(), caretBufferPosition, catalog).Item1;
+            DatabaseObjectInfo dbObject = SqlCompletionEngine.FindObjectAtOffset(_textView.TextSnapshot.GetText(), caretBufferPosition, catalog).Object;
 
             if (dbObject == null) {
                 MessageBox.Show("Place the cursor on a table name first.", "SQL Assistant");
@@ -564,7 +564,7 @@ namespace SqlAssistant.SSMS.Editor
             }
 
             int caretBufferPosition = _textView.Caret.Position.BufferPosition.Position;
-            DatabaseObjectInfo dbObject = SqlCompletionEngine.FindObjectAtOffset(_textView.TextSnapshot.GetText(), caretBufferPosition, catalog).Item1;
+            DatabaseObjectInfo dbObject = SqlCompletionEngine.FindObjectAtOffset(_textView.TextSnapshot.GetText(), caretBufferPosition, catalog).Object;
 
             // The table under the caret is used if there is one. Otherwise the diagram falls back
             // to the first catalog table that has any incoming or outgoing foreign key, and then
@@ -662,7 +662,7 @@ namespace SqlAssistant.SSMS.Editor
             }
 
             int caretBufferPosition = _textView.Caret.Position.BufferPosition.Position;
-            DatabaseObjectInfo dbObject = SqlCompletionEngine.FindObjectAtOffset(_textView.TextSnapshot.GetText(), caretBufferPosition, catalog).Item1;
+            DatabaseObjectInfo dbObject = SqlCompletionEngine.FindObjectAtOffset(_textView.TextSnapshot.GetText(), caretBufferPosition, catalog).Object;
 
             if (dbObject == null) {
                 MessageBox.Show("Place the cursor on a stored procedure, table, view, or function name first.", "SQL Assistant");

@@ -692,8 +692,8 @@ namespace SqlAssistant.SSMS.Editor
             // The statement is selected before running the host's execute command. History is
             // recorded before execution, so it is kept even if the run then fails.
             _textView.Selection.Select(selectionSpan, isReversed: false);
-            (string database, string server) = SsmsHostAdapter.TryGetActiveConnectionInfo();
-            new QueryHistoryStore().Add(span.Text, database, server);
+            (string server, string database) = SsmsHostAdapter.TryGetActiveConnectionInfo();
+            new QueryHistoryStore().Add(span.Text, server, database);
             SsmsHostAdapter.ExecuteCurrentQueryCommand();
         }
 
@@ -708,9 +708,7 @@ namespace SqlAssistant.SSMS.Editor
             ITextSnapshot snapshot = caret.Snapshot;
             string sql = snapshot.GetText();
 
-            var tuple = SqlCompletionEngine.FindObjectAtOffset(sql, caret.Position, catalog);
-
-            DatabaseObjectInfo? obj = tuple.Item1;
+            DatabaseObjectInfo? obj = SqlCompletionEngine.FindObjectAtOffset(sql, caret.Position, catalog).Object;
             if (obj is null) return false;
 
             string definition = SsmsHostAdapter.GetObjectDefinition(obj);

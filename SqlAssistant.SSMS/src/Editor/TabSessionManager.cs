@@ -262,8 +262,8 @@ namespace SqlAssistant.SSMS.Editor
             {
                 // With no active SQL connection the restore is deferred rather than marked done,
                 // so reopened queries get a connection.
-                var connectionString = SsmsHostAdapter.TryGetActiveConnectionInfo().Item1;
-                if (string.IsNullOrWhiteSpace(connectionString))
+                var serverName = SsmsHostAdapter.TryGetActiveConnectionInfo().ServerName;
+                if (string.IsNullOrWhiteSpace(serverName))
                     return;
 
                 if (!File.Exists(SessionFilePath))
