@@ -43,7 +43,7 @@ namespace SqlAssistant.SSMS.Editor
         {
             if (Next is null)
             {
-                return unchecked((int)0x80040100L);
+                return (int)Constants.OLECMDERR_E_NOTSUPPORTED;
             }
 
             return Next.QueryStatus(ref pguidCmdGroup, cCmds, prgCmds, pCmdText);
@@ -54,7 +54,7 @@ namespace SqlAssistant.SSMS.Editor
             // A handler for this command ID in the standard set shows a definition popup. If no
             // catalog object is found at the caret, the command falls through and is handled by
             // the next target in the chain.
-            if (pguidCmdGroup == VSConstants.GUID_VSStandardCommandSet97 && nCmdID == 935U)
+            if (pguidCmdGroup == VSConstants.GUID_VSStandardCommandSet97 && nCmdID == (uint)VSConstants.VSStd97CmdID.GotoDefn)
             {
                 if (TryShowDefinitionAtCaret())
                     return VSConstants.S_OK;
@@ -62,7 +62,7 @@ namespace SqlAssistant.SSMS.Editor
 
             if (pguidCmdGroup == VSConstants.VSStd2K)
             {
-                VSConstants.VSStd2KCmdID commandId = (VSConstants.VSStd2KCmdID)(int)nCmdID;
+                VSConstants.VSStd2KCmdID commandId = (VSConstants.VSStd2KCmdID)nCmdID;
                 if (commandId == VSConstants.VSStd2KCmdID.TAB || commandId == VSConstants.VSStd2KCmdID.RETURN)
                 {
                     // Prefer the session this filter started. If there is none, take any live
@@ -149,11 +149,11 @@ namespace SqlAssistant.SSMS.Editor
 
             // The typing reactions below run only after the next target succeeded. This means the
             // typed character is already in the buffer when completion is triggered or filtered.
-            int result = Next is null ? unchecked((int)0x80040100L) : Next.Exec(ref pguidCmdGroup, nCmdID, nCmdexecopt, pvaIn, pvaOut);
+            int result = Next is null ? (int)Constants.OLECMDERR_E_NOTSUPPORTED : Next.Exec(ref pguidCmdGroup, nCmdID, nCmdexecopt, pvaIn, pvaOut);
 
             if (result == VSConstants.S_OK && pguidCmdGroup == VSConstants.VSStd2K)
             {
-                VSConstants.VSStd2KCmdID commandId = (VSConstants.VSStd2KCmdID)(int)nCmdID;
+                VSConstants.VSStd2KCmdID commandId = (VSConstants.VSStd2KCmdID)nCmdID;
                 if (commandId == VSConstants.VSStd2KCmdID.TYPECHAR && pvaIn != IntPtr.Zero)
                 {
                     // For TYPECHAR, the native variant holds the character as a 16-bit value.
@@ -670,7 +670,7 @@ namespace SqlAssistant.SSMS.Editor
             // With the prompt disabled, the empty list skips the warning entirely.
             var violations = SettingsStore.Current.EnableSafeUpdatesPrompt 
                 ? SqlStatementLocator.FindUnsafeModifications(span.Text) 
-                : (IReadOnlyList<SafeUpdateViolation>)Array.Empty<SafeUpdateViolation>();
+                : Array.Empty<SafeUpdateViolation>();
             if (violations.Count > 0)
             {
                 string details = string.Join(Environment.NewLine, violations.Select(v => "- " + v.Message));
