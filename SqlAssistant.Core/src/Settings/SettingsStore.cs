@@ -159,24 +159,24 @@ namespace SqlAssistant.Core.Settings
             }
 
             var sb = new StringBuilder();
-            sb.AppendLine($"{"EnableIntelliSense"}={settings.EnableIntelliSense}");
-            sb.AppendLine($"{"PrioritizeToolIntelliSense"}={settings.PrioritizeToolIntelliSense}");
-            sb.AppendLine($"{"IntelliSenseTheme"}={settings.IntelliSenseTheme}");
-            sb.AppendLine($"{"IntelliSenseBackgroundHex"}={settings.IntelliSenseBackgroundHex}");
-            sb.AppendLine($"{"IntelliSenseFontSize"}={settings.IntelliSenseFontSize}");
-            sb.AppendLine($"{"EnableSnippets"}={settings.EnableSnippets}");
-            sb.AppendLine($"{"EnableQuickInfoTooltip"}={settings.EnableQuickInfoTooltip}");
-            sb.AppendLine($"{"EnableCodeAnalysis"}={settings.EnableCodeAnalysis}");
-            sb.AppendLine($"{"EnableSafeUpdatesPrompt"}={settings.EnableSafeUpdatesPrompt}");
-            sb.AppendLine($"{"RestoreLastTabsOnStartup"}={settings.RestoreLastTabsOnStartup}");
-            sb.AppendLine($"{"ShowTabSaveIndicator"}={settings.ShowTabSaveIndicator}");
-            sb.AppendLine($"{"UppercaseKeywords"}={settings.UppercaseKeywords}");
-            sb.AppendLine($"{"IncludeSemicolons"}={settings.IncludeSemicolons}");
-            sb.AppendLine($"{"IndentationSize"}={settings.IndentationSize}");
-            sb.AppendLine($"{"FillServerBannerBackground"}={settings.FillServerBannerBackground}");
+            sb.AppendLine($"EnableIntelliSense={settings.EnableIntelliSense}");
+            sb.AppendLine($"PrioritizeToolIntelliSense={settings.PrioritizeToolIntelliSense}");
+            sb.AppendLine($"IntelliSenseTheme={settings.IntelliSenseTheme}");
+            sb.AppendLine($"IntelliSenseBackgroundHex={settings.IntelliSenseBackgroundHex}");
+            sb.AppendLine($"IntelliSenseFontSize={settings.IntelliSenseFontSize}");
+            sb.AppendLine($"EnableSnippets={settings.EnableSnippets}");
+            sb.AppendLine($"EnableQuickInfoTooltip={settings.EnableQuickInfoTooltip}");
+            sb.AppendLine($"EnableCodeAnalysis={settings.EnableCodeAnalysis}");
+            sb.AppendLine($"EnableSafeUpdatesPrompt={settings.EnableSafeUpdatesPrompt}");
+            sb.AppendLine($"RestoreLastTabsOnStartup={settings.RestoreLastTabsOnStartup}");
+            sb.AppendLine($"ShowTabSaveIndicator={settings.ShowTabSaveIndicator}");
+            sb.AppendLine($"UppercaseKeywords={settings.UppercaseKeywords}");
+            sb.AppendLine($"IncludeSemicolons={settings.IncludeSemicolons}");
+            sb.AppendLine($"IndentationSize={settings.IndentationSize}");
+            sb.AppendLine($"FillServerBannerBackground={settings.FillServerBannerBackground}");
             // Line breaks become ";" so the value fits on one line; ParseServerColorRules treats
             // ";" and line breaks alike.
-            sb.AppendLine($"{"ServerColorRulesText"}={(settings.ServerColorRulesText ?? string.Empty).Replace("\r", ";").Replace("\n", ";")}");
+            sb.AppendLine($"ServerColorRulesText={(settings.ServerColorRulesText ?? string.Empty).Replace("\r", ";").Replace("\n", ";")}");
 
             File.WriteAllText(path, sb.ToString(), Encoding.UTF8);
 
