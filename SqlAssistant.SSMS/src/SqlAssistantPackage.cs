@@ -127,7 +127,7 @@ namespace SqlAssistant.SSMS
             _closingHooked = true;
         }
 
-        private static void AddGridCommand(OleMenuCommandService commandService, int commandId, System.Action handler)
+        private static void AddGridCommand(OleMenuCommandService commandService, int commandId, Action handler)
         {
             var id = new CommandID(CommandSetGuid, commandId);
             // Menu event arguments are dropped; each handler takes no parameters and works on the

@@ -359,7 +359,7 @@ namespace SqlAssistant.SSMS
             catch { return null; }
         }
 
-        private static System.Data.Common.DbConnection? CreateDbConnection((string ServerName, string DbName, string ConnStr, string? AccessToken) info)
+        private static DbConnection? CreateDbConnection((string ServerName, string DbName, string ConnStr, string? AccessToken) info)
         {
             if (string.IsNullOrWhiteSpace(info.ConnStr)) return null;
 
@@ -371,7 +371,7 @@ namespace SqlAssistant.SSMS
                 if (sqlConnType == null)
                 {
                     // SqlClient가 Assembly에 로드되지 않은 경우 동적 로드 시도
-                    var hostPath = System.Diagnostics.Process.GetCurrentProcess().MainModule?.FileName ?? string.Empty;
+                    var hostPath = Process.GetCurrentProcess().MainModule?.FileName ?? string.Empty;
                     var hostDir = Path.GetDirectoryName(hostPath) ?? string.Empty;
                     var sqlClientPath = Path.Combine(hostDir, "Microsoft.Data.SqlClient.dll");
                     if (File.Exists(sqlClientPath))
@@ -383,7 +383,7 @@ namespace SqlAssistant.SSMS
 
                 if (sqlConnType != null)
                 {
-                    return Activator.CreateInstance(sqlConnType, info.ConnStr) as System.Data.Common.DbConnection;
+                    return Activator.CreateInstance(sqlConnType, info.ConnStr) as DbConnection;
                 }
             }
 

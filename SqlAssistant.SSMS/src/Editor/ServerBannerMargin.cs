@@ -958,7 +958,7 @@ namespace SqlAssistant.SSMS.Editor
         {
             try
             {
-                var hwndSource = System.Windows.PresentationSource.FromVisual(this) as System.Windows.Interop.HwndSource;
+                var hwndSource = PresentationSource.FromVisual(this) as System.Windows.Interop.HwndSource;
                 if (hwndSource != null)
                 {
                     var parent = System.Windows.Forms.Control.FromChildHandle(hwndSource.Handle);

@@ -311,11 +311,11 @@ namespace SqlAssistant.SSMS.Editor
                 RowHeight = 28
             };
 
-            grid.Columns.Add(new DataGridTextColumn { Header = "Shortcut", Binding = new System.Windows.Data.Binding("Key"), Width = new DataGridLength(110) });
-            grid.Columns.Add(new DataGridTextColumn { Header = "Expansion", Binding = new System.Windows.Data.Binding("Preview"), Width = new DataGridLength(1, DataGridLengthUnitType.Star) });
+            grid.Columns.Add(new DataGridTextColumn { Header = "Shortcut", Binding = new Binding("Key"), Width = new DataGridLength(110) });
+            grid.Columns.Add(new DataGridTextColumn { Header = "Expansion", Binding = new Binding("Preview"), Width = new DataGridLength(1, DataGridLengthUnitType.Star) });
 
             var actionsColumn = new DataGridTemplateColumn { Header = "Actions", Width = new DataGridLength(130) };
-            var cellTemplate = new System.Windows.DataTemplate();
+            var cellTemplate = new DataTemplate();
             var stack = new FrameworkElementFactory(typeof(StackPanel));
             stack.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal);
             stack.SetValue(VerticalAlignmentProperty, VerticalAlignment.Center);
@@ -425,11 +425,11 @@ namespace SqlAssistant.SSMS.Editor
                 RowHeight = 28
             };
 
-            grid.Columns.Add(new DataGridTextColumn { Header = "Server Name", Binding = new System.Windows.Data.Binding("Pattern"), Width = new DataGridLength(175) });
-            grid.Columns.Add(new DataGridTextColumn { Header = "Label", Binding = new System.Windows.Data.Binding("Label"), Width = new DataGridLength(130) });
+            grid.Columns.Add(new DataGridTextColumn { Header = "Server Name", Binding = new Binding("Pattern"), Width = new DataGridLength(175) });
+            grid.Columns.Add(new DataGridTextColumn { Header = "Label", Binding = new Binding("Label"), Width = new DataGridLength(130) });
 
             var colorColumn = new DataGridTemplateColumn { Header = "Color", Width = new DataGridLength(105) };
-            var colorTemplate = new System.Windows.DataTemplate();
+            var colorTemplate = new DataTemplate();
             var colorStack = new FrameworkElementFactory(typeof(StackPanel));
             colorStack.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal);
             colorStack.SetValue(VerticalAlignmentProperty, VerticalAlignment.Center);
@@ -438,9 +438,9 @@ namespace SqlAssistant.SSMS.Editor
             swatch.SetValue(HeightProperty, 16.0);
             swatch.SetValue(Border.CornerRadiusProperty, new CornerRadius(3));
             swatch.SetValue(MarginProperty, new Thickness(4, 0, 6, 0));
-            swatch.SetBinding(Border.BackgroundProperty, new System.Windows.Data.Binding("ColorBrush"));
+            swatch.SetBinding(Border.BackgroundProperty, new Binding("ColorBrush"));
             var hexText = new FrameworkElementFactory(typeof(TextBlock));
-            hexText.SetBinding(TextBlock.TextProperty, new System.Windows.Data.Binding("HexColor"));
+            hexText.SetBinding(TextBlock.TextProperty, new Binding("HexColor"));
             hexText.SetValue(VerticalAlignmentProperty, VerticalAlignment.Center);
             colorStack.AppendChild(swatch);
             colorStack.AppendChild(hexText);
@@ -449,7 +449,7 @@ namespace SqlAssistant.SSMS.Editor
             grid.Columns.Add(colorColumn);
 
             var actionsColumn = new DataGridTemplateColumn { Header = "Actions", Width = new DataGridLength(1, DataGridLengthUnitType.Star) };
-            var cellTemplate = new System.Windows.DataTemplate();
+            var cellTemplate = new DataTemplate();
             var stack = new FrameworkElementFactory(typeof(StackPanel));
             stack.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal);
             stack.SetValue(VerticalAlignmentProperty, VerticalAlignment.Center);
@@ -697,7 +697,7 @@ namespace SqlAssistant.SSMS.Editor
             SsmsHostAdapter.SetSsmsDefaultIntelliSenseEnabled(!updated.PrioritizeToolIntelliSense);
 
             // Save custom snippets
-            var snippetDict = _customSnippets.Select(c => new System.Collections.Generic.KeyValuePair<string, string>(c.Key, c.Expansion));
+            var snippetDict = _customSnippets.Select(c => new KeyValuePair<string, string>(c.Key, c.Expansion));
             SqlSnippetProvider.SaveCustomSnippets(snippetDict);
         }
 

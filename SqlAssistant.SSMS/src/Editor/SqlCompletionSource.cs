@@ -147,7 +147,7 @@ namespace SqlAssistant.SSMS.Editor
             var drawing = new GeometryDrawing(
                 new SolidColorBrush(color),
                 new Pen(new SolidColorBrush(Color.FromArgb(0x44, 0xFF, 0xFF, 0xFF)), 0.8),
-                new System.Windows.Media.RectangleGeometry(new System.Windows.Rect(1, 1, 12, 12), 3, 3));
+                new RectangleGeometry(new System.Windows.Rect(1, 1, 12, 12), 3, 3));
             // Frozen brushes and images can be shared across threads and held in the static cache.
             drawing.Freeze();
             var image = new DrawingImage(drawing);
@@ -177,7 +177,7 @@ namespace SqlAssistant.SSMS.Editor
         {
             // The custom match needs the filterable collection; for any other collection type the
             // base filter applies.
-            if (!(Completions is Microsoft.VisualStudio.Language.Intellisense.FilteredObservableCollection<Completion> filtered))
+            if (!(Completions is FilteredObservableCollection<Completion> filtered))
             {
                 base.Filter();
                 return;

@@ -370,7 +370,7 @@ namespace SqlAssistant.SSMS.Editor
 
             // The truncated preview is rejoined with Environment.NewLine, so its line endings can
             // differ from the input's.
-            return (string.Join(System.Environment.NewLine, lines.Take(maxLines)), lines.Length, true);
+            return (string.Join(Environment.NewLine, lines.Take(maxLines)), lines.Length, true);
         }
 
         private static readonly HashSet<string> SqlKeywords = new HashSet<string>(StringComparer.OrdinalIgnoreCase)

@@ -474,7 +474,7 @@ namespace SqlAssistant.SSMS.Editor
         /// handlers piling up each time the popup is restyled, and it does not keep closed popups
         /// alive.
         /// </summary>
-        private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<System.Windows.Controls.ListBox, object> _styledListBoxes = new();
+        private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<ListBox, object> _styledListBoxes = new();
 
         private static void ApplyStyleToListBoxes(DependencyObject root, Brush bg, Brush fg, Brush border, double fontSize, Style itemStyle)
         {

@@ -35,7 +35,7 @@ namespace SqlAssistant.SSMS.Editor
         [DataContract]
         private sealed class SavedSession
         {
-            [DataMember] public System.Collections.Generic.List<SavedTabEntry> Tabs { get; set; } = new();
+            [DataMember] public List<SavedTabEntry> Tabs { get; set; } = new();
         }
 
         private static string SessionFilePath => Path.Combine(
