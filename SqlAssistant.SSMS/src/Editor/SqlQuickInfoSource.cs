@@ -60,13 +60,10 @@ namespace SqlAssistant.SSMS.Editor
 
             // The shell is built on the UI thread and returned right away with a loading message;
             // the definition fills it in later, so the hover never waits on the definition lookup.
-            var shell = await Application.Current.Dispatcher.InvokeAsync(
+            var (border, contentHost, copyButton) = await Application.Current.Dispatcher.InvokeAsync(
                 () => BuildTooltipShell(obj, $"⏳ Loading definition for {obj.FullName}..."),
                 System.Windows.Threading.DispatcherPriority.Normal,
                 cancellationToken);
-            var border = shell.Border;
-            var contentHost = shell.ContentHost;
-            var copyButton = shell.CopyButton;
 
             // Fire-and-forget: the tooltip is already returned, so this task only updates the
             // shell. Any exception is swallowed here and shown as a "Could not load definition"
